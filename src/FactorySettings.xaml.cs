@@ -2,6 +2,7 @@ namespace PCAN
 {
     using LiveCharts;
     using LiveCharts.Wpf;
+    using Peak.Can.Basic;
     using System;
     using System.Collections.Generic;
     using System.Text;
@@ -183,7 +184,7 @@ namespace PCAN
         /// Each frame waits 5 ms first, spacing consecutive sends; returns 0 when CAN_Write reports
         /// OK, otherwise -1.
         /// </summary>
-        private async Task<int> sendMessage(uint id, byte length, byte[] data,  bool extended)
+        internal static async Task<int> sendMessage(uint id, byte length, byte[] data,  bool extended)
         {
             await Task.Delay(5);
 

@@ -9,7 +9,6 @@ using System.Windows.Input;
 using Peak.Can.Basic;
 using LiveCharts;
 using LiveCharts.Wpf;
-using LiveCharts.Defaults;
 
 namespace PCAN
 {
