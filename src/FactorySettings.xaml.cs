@@ -244,7 +244,7 @@ namespace PCAN
         }
 
         /// <summary>
-        /// Sends a read request (first byte 0x40) for every setting; the replies are not read here.
+        /// Sends a read request (first byte 0x40) for every setting; ShowReply shows the replies.
         /// </summary>
         private async void PopulateData()
         {
@@ -288,6 +288,41 @@ namespace PCAN
             return false;
         }
 
+        /// <summary>
+        /// MainWindow's read loop hands each frame here. An upload reply (0x4_) of node 0x7F puts
+        /// the 32-bit little-endian value of bytes 4 to 7 into the field of the setting that bytes
+        /// 1 to 3 name, in the form that Write All reads back.
+        /// </summary>
+        public void ShowReply(TPCANMsg readMessage)
+        {
+            if (readMessage.ID != 0x5FF || (readMessage.DATA[0] & 0xF0) != 0x40)
+            {
+                return;
+            }
+            int value = BitConverter.ToInt32(readMessage.DATA, 4);
+            foreach (var command in Commands.Values)
+            {
+                if (readMessage.DATA[1] != command.HighByte || readMessage.DATA[2] != command.LowByte || readMessage.DATA[3] != command.SubIndex)
+                {
+                    continue;
+                }
+                if (command == Commands.BaudRate)
+                {
+                    for (int index = 0; index < BaudRateSensorCombo.Items.Count; index++)
+                    {
+                        if (GetBaudRateWriteValue(index) == value)
+                        {
+                            BaudRateSensorCombo.SelectedIndex = index;
+                        }
+                    }
+                }
+                else if (this.FindName(command.TextFieldName) is TextBox textField)
+                {
+                    textField.Text = command.HexDisplay ? value.ToString("X") : value.ToString();
+                }
+            }
+        }
+
         private void ReloadButton_Click(object sender, RoutedEventArgs e)
         {
             this.PopulateData();
@@ -295,6 +330,7 @@ namespace PCAN
 
         private async void MemoryConfigButton_Click(object sender, RoutedEventArgs e)
         {
+            ((MainWindow)this.Owner).activeProtocol?.DefaultMemoryConfig();
         }
     }
 }

@@ -79,6 +79,11 @@ namespace PCAN
         /// </summary>
         public string _currentFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "PCAN-log.csv");
 
+        /// <summary>
+        /// The open FactorySettings window, which the read loop hands each frame to.
+        /// </summary>
+        private FactorySettings factorySettings;
+
         public MainWindow()
         {
             InitializeComponent();
@@ -150,6 +155,7 @@ namespace PCAN
         {
             while (CAN_Read(PCANBasic.USBBUS1, out TPCANMsg message, IntPtr.Zero) == TPCANStatus.PCAN_ERROR_OK)
             {
+                factorySettings?.ShowReply(message);
                 double position = activeProtocol.DecodeDataPacket(message);
                 if (position != -1)
                 {
@@ -195,7 +201,9 @@ namespace PCAN
             string factoryPassword = Environment.GetEnvironmentVariable("FACTORY_PASSWORD");
             if (passwordWindow.ShowDialog() == true && !string.IsNullOrEmpty(factoryPassword) && passwordWindow.EnteredPassword == factoryPassword)
             {
-                new FactorySettings { Owner = this }.ShowDialog();
+                factorySettings = new FactorySettings { Owner = this };
+                factorySettings.ShowDialog();
+                factorySettings = null;
             }
             else
             {
