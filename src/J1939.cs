@@ -61,9 +61,7 @@ namespace PCAN
                 _window.MagnetVelocityText.Text = velocity.ToString();
                 
                 DateTime currentTime = DateTime.Now;
-                // "hh" is a 12-hour clock with no AM/PM marker, so morning and afternoon times log
-                // the same way.
-                string timeString = currentTime.ToString("yyyy-MM-dd:hh:mm:ss");
+                string timeString = currentTime.ToString("yyyy-MM-dd:HH:mm:ss");
                 double temp = readMessage.DATA[4];
                 int error = readMessage.DATA[5];
                 int warning = readMessage.DATA[6];
@@ -81,10 +79,8 @@ namespace PCAN
 
                 if (_window.LogDataCheckbox.IsChecked == true)
                 {
-                    // "error" is an int, so four bytes are written. For example, error 0x10 logs
-                    // as "10000000".
-                    var errorBytes = BitConverter.GetBytes(error);
-                    string hexString = BitConverter.ToString(errorBytes).Replace("-", "");
+                    // The error byte as two hex digits: error 0x10 logs as "10".
+                    string hexString = error.ToString("X2");
                     _window.CheckOrCreateFile();
                     // The file is opened in append mode and closed again for every logged frame.
                     using (StreamWriter outputFile = new StreamWriter(_window._currentFilePath, true, Encoding.UTF8))
