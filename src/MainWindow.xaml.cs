@@ -99,6 +99,9 @@ namespace PCAN
             return Regex.IsMatch(text, "^[0-9A-Fa-f]+$");
         }
 
+        /// <summary>
+        /// Sends one frame on PCANBasic.USBBUS1, as FactorySettings does.
+        /// </summary>
         public Task<int> sendMessage(uint id, byte length, byte[] data, bool extended)
         {
             return FactorySettings.sendMessage(id, length, data, extended);
