@@ -47,7 +47,7 @@ namespace PCAN
             public static readonly Commands DutyCycle = new Commands("Duty Cycle", 0x04, 0x23, 0x00, "DutyCycleText", false, true);
             public static readonly Commands Firmware = new Commands("Firmware", 0x18, 0x10, 0x03, "FirmwareText", false, false);
             public static readonly Commands MinPosition = new Commands("Min Position", 0x09, 0x20, 0x00, "MinPositionText", false, true);
-            public static readonly Commands MaxPosition = new Commands("Min Position", 0x04, 0x20, 0x00, "MaxPositionText", false, true);
+            public static readonly Commands MaxPosition = new Commands("Max Position", 0x04, 0x20, 0x00, "MaxPositionText", false, true);
             public static readonly Commands CanTrasmissionRate = new Commands("Can Trasmission Rate", 0x00, 0x62, 0x00, "CanTransmissionRateText", false, true);
 
             // All defined commands
@@ -104,7 +104,8 @@ namespace PCAN
 
         /// <summary>
         /// Sends every writable setting, then two closing frames, waits one second and requests all
-        /// settings again.
+        /// settings again. A field that is not a number, or a frame that the adapter does not
+        /// send, stops the write before the closing frames.
         /// </summary>
         private async void Write_All_Click(object sender, RoutedEventArgs e)
         {
@@ -117,6 +118,7 @@ namespace PCAN
             }
             Cursor previousCursor = Mouse.OverrideCursor;
             Mouse.OverrideCursor = Cursors.Wait;
+            int written = 0;
 
             foreach (var commands in Commands.Values)
             {
@@ -125,14 +127,14 @@ namespace PCAN
                 {
                     // This same frame precedes every write here and every read request in
                     // PopulateData.
-                    await sendMessage(0x67F, 8, new byte[] { 0x22, 0x00, 0x20, 0x00, 0x4D, 0x54, 0x53, 0x00 }, false);
+                    written |= await sendMessage(0x67F, 8, new byte[] { 0x22, 0x00, 0x20, 0x00, 0x4D, 0x54, 0x53, 0x00 }, false);
                     // Handle Baud rate separately
                     if (commands.Name == "Baud Rate")
                     {
                         // BitConverter uses machine byte order, little-endian on x86 and x64: 250
                         // Kbps gives 3, sent as 03 00 00 00.
                         byte[] bytes = BitConverter.GetBytes(GetBaudRateWriteValue(BaudRateSensorCombo.SelectedIndex));
-                        await sendMessage(0x67F, 8, new byte[] { 0x22, commands.HighByte, commands.LowByte, commands.SubIndex, bytes[0], bytes[1], bytes[2], bytes[3] }, false);
+                        written |= await sendMessage(0x67F, 8, new byte[] { 0x22, commands.HighByte, commands.LowByte, commands.SubIndex, bytes[0], bytes[1], bytes[2], bytes[3] }, false);
                     }
                     else
                     {
@@ -151,22 +153,33 @@ namespace PCAN
                             }
                             else
                             {
-                                // Everything else must be decimal; Int32.Parse throws on empty or
-                                // non-numeric text.
-                                value = Int32.Parse(textField.Text);
+                                // Everything else must be decimal; empty or non-numeric text stops
+                                // the write.
+                                if (!Int32.TryParse(textField.Text, out value))
+                                {
+                                    Mouse.OverrideCursor = previousCursor;
+                                    MessageBox.Show("The Field \"" + commands.Name + "\" must be a number.", "Error");
+                                    return;
+                                }
                             }
 
                             // Convert the value to a 4-byte array
                             byte[] bytes = BitConverter.GetBytes(value);
 
                             // Send the bytes via CAN
-                            await sendMessage(0x67F, 8, new byte[] {
+                            written |= await sendMessage(0x67F, 8, new byte[] {
                                         0x22, commands.HighByte, commands.LowByte, commands.SubIndex,
                                         bytes[0], bytes[1], bytes[2], bytes[3]
                                     }, false);
                         }
                     }
                 }
+            }
+            if (written != 0)
+            {
+                Mouse.OverrideCursor = previousCursor;
+                MessageBox.Show("The adapter did not send every setting, so none was saved.", "Error");
+                return;
             }
 
             await sendMessage(0x67F, 8, new byte[] { 0x22, 0x00, 0x20, 0x00, 0x4D, 0x54, 0x53, 0x00 }, false);
@@ -224,9 +237,9 @@ namespace PCAN
             Regex regex = new Regex("[^A-F0-9]+"); 
 
   
-            // Filtering applies only while the field holds fewer than 4 characters; lowercase a to
-            // f is rejected too.
-            if (regex.IsMatch(e.Text) && ((TextBox)sender).Text.Length < 4)
+            // Takes hex digits up to 4 characters, counting the selection that the input replaces;
+            // lowercase a to f is rejected.
+            if (regex.IsMatch(e.Text) || ((TextBox)sender).Text.Length - ((TextBox)sender).SelectionLength >= 4)
             {
                 e.Handled = true; 
             }
@@ -236,8 +249,8 @@ namespace PCAN
         {
             Regex regex = new Regex("[^A-F0-9]+"); 
 
-            // Same hex filter, applied only while the field holds fewer than 2 characters.
-            if (regex.IsMatch(e.Text) && ((TextBox)sender).Text.Length < 2)
+            // Same hex filter, up to 2 characters.
+            if (regex.IsMatch(e.Text) || ((TextBox)sender).Text.Length - ((TextBox)sender).SelectionLength >= 2)
             {
                 e.Handled = true; 
             }
