@@ -173,8 +173,9 @@ namespace PCAN
             // read message
             Array.Copy(msgRx.DATA, 0, payload, 0, msgRx.LEN);
 
-            // check for data content
-            if ((msgRx.DATA[0] & CAN_SDO_CMD_RSP_DMN_SEG_UPLD) == 0)
+            // check for data content: the top three bits of an upload segment response are 0, while
+            // an abort (0x80) or another response carries no segment
+            if ((msgRx.DATA[0] & 0xE0) == CAN_SDO_CMD_RSP_DMN_SEG_UPLD)
             {
                 // parse received response
                 Array.Copy(payload, 1, data, index, 7 - ((payload[0] & CAN_DMN_MSK_SEG_NUM_BYTES) >> 1));
@@ -230,7 +231,7 @@ namespace PCAN
             {
                 // initialize variables for segmented upload
 
-                while (len > 1)
+                while (len > 0)
                 {
                     var (ok, clientLength) = await SDODomainUploadSegment(id, (byte)toggle, idx, sub, len, data, timeout);
                     if (ok)
