@@ -210,7 +210,7 @@ namespace PCAN
             CANMsg.DATA = data;
 
             /// Sends the message
-            if (CAN_Write(0x51, ref CANMsg) != TPCANStatus.PCAN_ERROR_OK)
+            if (CAN_Write(PCANBasic.USBBUS1, ref CANMsg) != TPCANStatus.PCAN_ERROR_OK)
             {
                 return -1;
             }
