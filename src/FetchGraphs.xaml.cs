@@ -192,7 +192,7 @@ namespace PCAN
         private void CreateSDOPayload(byte cmd, ushort index, byte sub, uint data, byte[] payload)
         {
             payload[0] = cmd;
-            BitConverter.GetBytes((ushort)index).CopyTo(payload, 1);
+            BitConverter.GetBytes(index).CopyTo(payload, 1);
             payload[3] = sub;
             BitConverter.GetBytes(data).CopyTo(payload, 4);
         }
@@ -258,14 +258,14 @@ namespace PCAN
             {
                 if(sub == 0x03)
                 {
-                    var val = (Int16)BitConverter.ToInt16(new byte[] { data[dataIdx], data[dataIdx + 1] }, 0);
+                    var val = BitConverter.ToInt16(data, dataIdx);
                     YValuesReturn.Add(val);
                     XLabelsReturn.Add(i.ToString());
                     OnPropertyChanged("YValuesReturn");
                     OnPropertyChanged("XLabelsReturn");
                 }
                 else if (sub == 0x04) {
-                    var val = (UInt16)BitConverter.ToUInt16(new byte[] { data[dataIdx], data[dataIdx + 1] }, 0);
+                    var val = BitConverter.ToUInt16(data, dataIdx);
                     this.YValuesFreq.Add(val);
                     this.XLabelsFreq.Add(i.ToString());
                     OnPropertyChanged("YValuesFreq");

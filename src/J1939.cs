@@ -56,8 +56,8 @@ namespace PCAN
             {
                 // Position is a signed 16-bit little-endian value in tenths. For example, raw 1234
                 // gives 123.4.
-                double pos_meas = BitConverter.ToInt16(new byte[] { readMessage.DATA[0], readMessage.DATA[1] }, 0) / 10.0;
-                double velocity = BitConverter.ToInt16(new byte[] { readMessage.DATA[2], readMessage.DATA[3] }, 0);
+                double pos_meas = BitConverter.ToInt16(readMessage.DATA, 0) / 10.0;
+                double velocity = BitConverter.ToInt16(readMessage.DATA, 2);
                 _window.MagnetVelocityText.Text = velocity.ToString();
                 
                 DateTime currentTime = DateTime.Now;

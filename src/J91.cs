@@ -33,12 +33,12 @@ namespace PCAN
 
             // The node box is parsed as hex. Non-hex text throws FormatException.
             int nodeId = Convert.ToInt32(_window.NodeIdTextBox.Text, 16);
-            if ((uint)deviceId == nodeId && messageType == 255)
+            if (deviceId == nodeId && messageType == 255)
             {
                 // Unlike J1939, position here is unsigned. For example, raw 0xFFFF gives 6553.5
                 // rather than a negative value.
                 double pos_meas = (readMessage.DATA[0] | (readMessage.DATA[1] << 8)) / 10.0;
-                double velocity = BitConverter.ToInt16(new byte[] { readMessage.DATA[2], readMessage.DATA[3] }, 0);
+                double velocity = BitConverter.ToInt16(readMessage.DATA, 2);
                 DateTime currentTime = DateTime.Now;
                 string timeString = currentTime.ToString("yyyy-MM-dd:hh:mm:ss");
                 double temp = readMessage.DATA[4];
